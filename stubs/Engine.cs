@@ -114,12 +114,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         /// <summary>Runs the routine to its first yield now, then a step each frame.</summary>
         public void StartCoroutine(IEnumerator routine) => PlayerLoop.Start(this, routine);

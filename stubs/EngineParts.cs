@@ -113,7 +113,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Light : Behaviour
+    public sealed class Light : Component
     {
         public LightType type;
         public Color color = Color.white;
@@ -192,7 +192,7 @@ namespace UnityEngine
         public string text = "";
     }
 
-    public sealed class Camera : Behaviour
+    public sealed class Camera : Component
     {
         /// <summary>The stand-in renders nothing, so there is no main camera.</summary>
         public static Camera main => null;
@@ -202,7 +202,7 @@ namespace UnityEngine
     {
     }
 
-    public sealed class AudioSource : Behaviour
+    public sealed class AudioSource : Component
     {
         public AudioClip clip;
         public float spatialBlend, minDistance = 1, maxDistance = 500, volume = 1;

@@ -6,7 +6,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public sealed class Canvas : Behaviour
+    public sealed class Canvas : Component
     {
         public RenderMode renderMode;
         public int sortingOrder;
@@ -19,17 +19,16 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public bool isDone { get; internal set; }
     }
 }
 
 namespace UnityEngine.UI
 {
-    public sealed class CanvasScaler : Behaviour
+    public sealed class CanvasScaler : Component
     {
     }
 
-    public sealed class Image : Behaviour
+    public sealed class Image : Component
     {
         public enum Type { Simple, Filled }
         public enum FillMethod { Radial360 }
@@ -50,7 +49,7 @@ namespace TMPro
 {
     public enum FontStyles { Normal, Bold }
 
-    public class TMP_Text : UnityEngine.Behaviour
+    public class TMP_Text : UnityEngine.Component
     {
         public string text = "";
         public UnityEngine.Color color = UnityEngine.Color.white;
@@ -98,7 +97,7 @@ namespace UnityEngine.Networking
                 result = Result.ConnectionError;
                 error = ex.Message;
             }
-            return new UnityWebRequestAsyncOperation { isDone = true };
+            return new UnityWebRequestAsyncOperation();
         }
 
         public void Dispose()

@@ -129,7 +129,6 @@ public sealed class Localization
 
     public static Localization instance { get; } = new();
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
 
     public void AddWord(string language, string key, string value)
