@@ -157,6 +157,12 @@ public sealed class Host
     /// <summary>What the player does, run in the player's own peer.</summary>
     private string Act(string[] w, Player p)
     {
+        // Crafting and repair are on the inventory screen's crafting panel, so they need it open too.
+        if (w[0] is "inventory" or "craft" or "repair")
+        {
+            InventoryGui.instance.Show();
+            if (!InventoryGui.instance.IsVisible()) return "the inventory did not open";
+        }
         switch (w[0])
         {
             case "give":
@@ -183,9 +189,8 @@ public sealed class Host
                 p.UseItem(p.GetInventory(), p.GetInventory().GetAllItems().Find(i => i.m_dropPrefab.name == w[2]) ?? throw new ArgumentException(w[1] + " has no " + w[2]), false);
                 return "";
             case "inventory":
-                InventoryGui.instance.Show();
-                return InventoryGui.instance.IsVisible() ? string.Join("\n", p.GetInventory().GetAllItems().Select(i =>
-                    $"{i.m_dropPrefab.name} x{i.m_stack}" + (i.m_shared.m_useDurability ? $" durability {i.m_durability:0}/{i.GetMaxDurability():0}" : ""))) : "the inventory did not open";
+                return string.Join("\n", p.GetInventory().GetAllItems().Select(i =>
+                    $"{i.m_dropPrefab.name} x{i.m_stack}" + (i.m_shared.m_useDurability ? $" durability {i.m_durability:0}/{i.GetMaxDurability():0}" : "")));
             case "station":
                 var station = w[2] == "none" ? null : ZNetScene.instance.GetPrefab(w[2])?.GetComponent<CraftingStation>() ?? throw new ArgumentException("unknown station " + w[2]);
                 p.SetCraftingStation(station ? Object.Instantiate(station.gameObject, p.transform.position, Quaternion.identity).GetComponent<CraftingStation>() : null);

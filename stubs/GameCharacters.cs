@@ -312,13 +312,13 @@ public class Player : Humanoid
                 "$hud_mapday " + EnvMan.instance.GetDay(ZNet.instance.GetTimeSeconds()), true, false, m_playerID);
     }
 
-    /// <summary>The crafting panel: at the recipe's station, the resources are taken and the amount given.</summary>
+    /// <summary>The crafting panel: at the recipe's station, the amount is given and then the resources taken; nothing is taken when it doesn't fit.</summary>
     public bool Craft(Recipe recipe)
     {
         if (!recipe.m_enabled || (recipe.m_craftingStation && (!m_currentStation || m_currentStation.m_name != recipe.m_craftingStation.m_name)) ||
-            recipe.m_resources.Any(r => m_inventory.CountItems(r.m_resItem.name) < r.m_amount)) return false;
+            recipe.m_resources.Any(r => m_inventory.CountItems(r.m_resItem.name) < r.m_amount) || !m_inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount)) return false;
         foreach (var requirement in recipe.m_resources) m_inventory.RemoveItem(requirement.m_resItem.name, requirement.m_amount);
-        return m_inventory.AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        return true;
     }
 
     /// <summary>The profile: custom data, inventory and skills.</summary>

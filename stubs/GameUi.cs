@@ -75,10 +75,14 @@ public sealed class InventoryGui : MonoBehaviour
     public void Hide() => m_visible = false;
     public bool IsVisible() => m_visible;
 
-    /// <summary>A repairable item, while the local player is at a crafting station.</summary>
+    /// <summary>A repairable item, while the local player is at the station that the item's recipe names.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanRepair(ItemDrop.ItemData item) =>
-        item.m_shared.m_canBeReparied && Player.m_localPlayer && Player.m_localPlayer.GetCurrentCraftingStation();
+    public bool CanRepair(ItemDrop.ItemData item)
+    {
+        var station = Player.m_localPlayer ? Player.m_localPlayer.GetCurrentCraftingStation() : null;
+        return item.m_shared.m_canBeReparied && station && ObjectDB.instance.m_recipes.Exists(r =>
+            r.m_item && r.m_item.name == item.m_dropPrefab?.name && r.m_craftingStation && r.m_craftingStation.m_name == station.m_name);
+    }
 
     /// <summary>Repairs the first damaged item that can be repaired, with the station's effect and a message.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -230,7 +230,9 @@ public class JobTests
         Run("give Fay BrokenSoulAnchor");
         Run("station Fay piece_workbench");
         Run("repair Fay");
-        Assert.Equal(100, p.GetInventory().GetAllItems().Single().m_durability);
+        Assert.Equal(0, p.GetInventory().GetAllItems().Single().m_durability);
+        Assert.DoesNotContain("repaired", Message("Fay"));
+        p.GetInventory().GetAllItems().Single().m_durability = 100;
         Run("inventory Fay");
         Assert.Equal(0, p.GetInventory().GetAllItems().Single().m_durability);
         Run("station Fay blackforge");

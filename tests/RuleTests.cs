@@ -203,7 +203,7 @@ public class RuleTests
         Assert.Equal(1, p.GetHealth());
         Assert.Equal("Kim cannot attack", Run("attack Kim"));
         Assert.Equal("Kim cannot move", Run("move Kim 19010 0"));
-        Assert.Equal("the inventory did not open", Run("inventory Kim"));
+        Assert.Equal("the inventory did not open", Run("repair Kim"));
         Run("use Kim MeadHealthMedium");
         Assert.Equal(1, Count(p, "MeadHealthMedium"));
         Assert.False(p.StartGuardianPower() || p.ActivateGuardianPower());
