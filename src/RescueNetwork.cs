@@ -68,13 +68,14 @@ internal static class RescueNetwork
                 Quaternion.identity).GetComponent<ItemDrop>().m_itemData.m_stack = 1;
             user.m_customData.Remove(PendingKey); Plugin.Say(user, "$sa_refund"); return;
         }
-        // Resends at most every two seconds until a reply clears the pending record.
+        // Resends at most every two seconds until a reply clears the pending record, or the target
+        // is gone and the potion is refunded.
         if (RevivalState.Now < nextRetry) return;
         nextRetry = RevivalState.Now + 2;
         string[] parts = state.Split('|');
         if (parts.Length != 4 || !long.TryParse(parts[0], out long targetId)) return;
         Player target = Player.GetPlayer(targetId);
-        if (!target) return;
+        if (!target) { user.m_customData[PendingKey] = "refund"; Retry(user); return; }
         long owner = target.GetOwner();
         // Ownership of the target can move between peers, so the owner is refreshed before each
         // send and stored for checking the reply's sender.

@@ -597,6 +597,11 @@ public sealed class RescueChannel : MonoBehaviour
     {
         if (!target)
         {
+            // A target that logged out or was destroyed mid-channel leaves no circle behind.
+            if (canvasObject)
+            {
+                Cancel();
+            }
             return;
         }
         double deadline = RevivalState.RemoteDeadline(target);

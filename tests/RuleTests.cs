@@ -101,7 +101,7 @@ public class RuleTests
         var target = Join("Xia", 16002);
         Run("give Wes EirsBreath 2");
         Run("hit Xia 150");
-        helper.m_customData["SA_pending_v1"] = "1|2|3|4";
+        helper.m_customData["SA_pending_v1"] = target.GetPlayerID() + "|2|3|4";
         Run("use Wes EirsBreath");
         Host.Wait(0.2);
         Assert.Equal("The previous rescue is still awaiting the other player's reply.", Message("Wes"));
@@ -114,6 +114,13 @@ public class RuleTests
         Assert.True(State(target).Downed);
         Assert.Equal(2, Count(helper, Plugin.Potion));
         Assert.Equal("Rescue unavailable. Potion refunded.", Message("Wes"));
+        Run("move Wes 16000 0");
+        Run("use Wes EirsBreath");
+        for (int frame = 0; frame < 100 && !helper.m_customData.ContainsKey("SA_pending_v1"); frame++) Host.Wait(0);
+        Object.Destroy(target.gameObject);
+        Host.Wait(2.1);
+        Assert.False(helper.m_customData.ContainsKey("SA_pending_v1"));
+        Assert.Equal(2, Count(helper, Plugin.Potion));
     }
 
     [Fact]
@@ -137,6 +144,12 @@ public class RuleTests
             Assert.Empty(Circles());
             Assert.True(State(ally).Downed);
             Assert.Equal(1, Count(helper, Plugin.Potion));
+            Run("move Nia 21000 0");
+            Run("use Nia EirsBreath");
+            Host.Wait(0.3);
+            Object.Destroy(ally.gameObject);
+            Host.Wait(0.1);
+            Assert.Empty(Circles());
         });
     }
 
