@@ -136,7 +136,7 @@ static class BrokenAnchorRepairEligibility
     static void Postfix(ItemDrop.ItemData item, ref bool __result)
     {
         // A broken anchor only counts as repairable at the black forge.
-        if (item?.m_dropPrefab && item.m_dropPrefab.name == "BrokenSoulAnchor" &&
+        if (item?.m_dropPrefab && item.m_dropPrefab.name == Plugin.BrokenTotem &&
             Plugin.IsBlackForge(Player.m_localPlayer?.GetCurrentCraftingStation())) __result = true;
     }
 }
@@ -186,7 +186,7 @@ static class PotionUse
     private static bool IsCandidate(Player user, Player candidate)
     {
         return candidate && candidate != user && RevivalState.RemoteDeadline(candidate) > RevivalState.Now &&
-            Vector3.Distance(user.transform.position, candidate.transform.position) <= 3f;
+            Vector3.Distance(user.transform.position, candidate.transform.position) <= LifeWindow.RescueDistance;
     }
     /// <summary>
     /// Handles Eir's Breath use on the local client. It always returns false for the potion, so the
@@ -196,7 +196,7 @@ static class PotionUse
     {
         // A downed player cannot use any item.
         if (RevivalState.IsDown(__instance)) return false;
-        if (item == null || !item.m_dropPrefab || item.m_dropPrefab.name != "EirsBreath") return true;
+        if (item == null || !item.m_dropPrefab || item.m_dropPrefab.name != Plugin.Potion) return true;
         if (!LifeWindow.PotionEnabled)
         {
             Plugin.LogInfo("Eir's Breath use rejected: potion revival is disabled by server configuration.");

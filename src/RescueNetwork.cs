@@ -33,7 +33,7 @@ internal static class RescueNetwork
         // Only one rescue per helper may be in flight; the pending record is also what a refund is
         // tied to.
         if (user.m_customData.ContainsKey(PendingKey)) { Plugin.Say(user, "$sa_pending"); return; }
-        string epoch = target.GetComponent<ZNetView>().GetZDO().GetString("SA_epoch_v1", "");
+        string epoch = target.GetComponent<ZNetView>().GetZDO().GetString(RevivalState.EpochKey, "");
         // The target's epoch must be a 32-character id; the receiver compares it with its own
         // stored epoch, so a request aimed at an earlier downing is refused.
         if (epoch.Length != 32) { Plugin.Say(user, "$sa_invalid"); return; }
@@ -60,7 +60,7 @@ internal static class RescueNetwork
         if (state == "refund")
         {
             if (user.IsDead()) return;
-            GameObject back = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("EirsBreath") : null;
+            GameObject back = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Plugin.Potion) : null;
             if (!back) return;
             // With a full inventory the potion is dropped one unit up from the helper, so the
             // refund is never lost.
@@ -122,7 +122,7 @@ internal static class RescueNetwork
                 if (local.m_customData.TryGetValue(key, out string old)) { Reply(sender, targetId, nonce, old == "1"); return; }
                 var state = RevivalState.Of(local);
                 bool accepted = LifeWindow.PotionEnabled && state != null && state.Owned && state.Downed && state.RevivalReady &&
-                    local.m_customData.TryGetValue("SA_epoch_v1", out string active) && active == epoch &&
+                    local.m_customData.TryGetValue(RevivalState.EpochKey, out string active) && active == epoch &&
                     LifeWindow.CanRescue(state.Deadline, RevivalState.Now, Vector3.Distance(local.transform.position, helper.transform.position), !helper.IsDead() && RevivalState.RemoteDeadline(helper) <= 0) &&
                     HasLineOfSight(helper, local);
                 // The verdict is recorded before reviving, so a duplicate arriving later is

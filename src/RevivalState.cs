@@ -201,7 +201,7 @@ namespace Seelenanker
         private bool TryConsumeTotem()
         {
             var totem = Player.GetInventory().GetAllItems().FirstOrDefault(i =>
-                i.m_dropPrefab && i.m_dropPrefab.name == "SoulAnchor");
+                i.m_dropPrefab && i.m_dropPrefab.name == Plugin.Totem);
             // Fails if no item's drop prefab is named SoulAnchor, or if removing one fails; in
             // either case no revival happens.
             if (totem == null || !Player.GetInventory().RemoveItem(totem, 1)) return false;
