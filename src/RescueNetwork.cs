@@ -132,13 +132,13 @@ internal static class RescueNetwork
             }
             else if (type == 1)
             {
-                long helper = pkg.ReadLong(); string nonce = pkg.ReadString(); bool ok = pkg.ReadBool();
+                long targetId = pkg.ReadLong(); string nonce = pkg.ReadString(); bool ok = pkg.ReadBool();
                 if (!local.m_customData.TryGetValue(PendingKey, out string state)) return;
                 string[] parts = state.Split('|');
                 // A reply counts only if target, responding peer and nonce all match the pending
                 // record; stale or foreign replies are ignored.
-                if (parts.Length != 4 || parts[0] != helper.ToString(CultureInfo.InvariantCulture) || parts[1] != sender.ToString(CultureInfo.InvariantCulture) || parts[2] != nonce) return;
-                if (ok) { local.m_customData.Remove(PendingKey); RevivalEffects.PlayApplication(local, Player.GetPlayer(helper)); Plugin.Say(local, "$sa_success"); }
+                if (parts.Length != 4 || parts[0] != targetId.ToString(CultureInfo.InvariantCulture) || parts[1] != sender.ToString(CultureInfo.InvariantCulture) || parts[2] != nonce) return;
+                if (ok) { local.m_customData.Remove(PendingKey); RevivalEffects.PlayApplication(local, Player.GetPlayer(targetId)); Plugin.Say(local, "$sa_success"); }
                 else { local.m_customData[PendingKey] = "refund"; Retry(local); }
             }
         }

@@ -34,9 +34,9 @@ public sealed class RevivalSparkController : MonoBehaviour
         int count = Mathf.Max(1, Mathf.RoundToInt(11f * strength));
         for (int i = 0; i < count && strength > 0f; i++)
         {
-            var wedge = new GameObject("SA_BodyLightning") { layer = 0 };
-            wedge.transform.SetParent(holder.transform, false);
-            var line = wedge.AddComponent<LineRenderer>();
+            var bolt = new GameObject("SA_BodyLightning") { layer = 0 };
+            bolt.transform.SetParent(holder.transform, false);
+            var line = bolt.AddComponent<LineRenderer>();
             line.useWorldSpace = false;
             line.positionCount = 5;
             line.alignment = LineAlignment.View;

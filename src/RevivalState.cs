@@ -64,11 +64,10 @@ namespace Seelenanker
             // until these conditions hold.
             if (restored || !Owned || Player != Player.m_localPlayer) return;
             restored = true;
-            string restoredCooldown;
             // A cooldown is restored only when it was armed by a revival, parses as finite, is
             // still in the future, and is no longer than the configured cooldown. Otherwise the
             // saved keys are discarded.
-            if (Player.m_customData.TryGetValue(CooldownArmedKey, out restoredCooldown) && restoredCooldown == "1" &&
+            if (Player.m_customData.TryGetValue(CooldownArmedKey, out string armed) && armed == "1" &&
                 Player.m_customData.TryGetValue(CooldownKey, out var cooldownText) &&
                 double.TryParse(cooldownText, NumberStyles.Float, CultureInfo.InvariantCulture, out var restoredUntil) &&
                 !double.IsNaN(restoredUntil) && !double.IsInfinity(restoredUntil) && restoredUntil > Now &&
