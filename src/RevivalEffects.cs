@@ -98,7 +98,7 @@ internal static class RevivalEffects
                 player.GetSEMan().RemoveStatusEffect(effect, true);
                 player.GetSEMan().AddStatusEffect(effect, true, 0, 0, -1);
                 var active = player.GetSEMan().GetStatusEffect(effect.NameHash());
-                Plugin.LogInfo("Revival status active=" + (active != null) + ", icon=" + ((bool)active && active.m_icon ? "ready" : "missing") + ".");
+                Plugin.LogInfo("Revival status active=" + (active != null) + ", icon=" + (active && active.m_icon ? "ready" : "missing") + ".");
             }
             else Plugin.Log("Revival status object is unavailable; protection remains active.");
         }

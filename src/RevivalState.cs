@@ -246,7 +246,7 @@ namespace Seelenanker
             View.GetZDO().Set(ZdoDeadline, (long)(d * 10000000.0));
             double cd = CooldownUntil > 0 ? networkNow + Math.Max(0, CooldownUntil - Now) : 0;
             View.GetZDO().Set(ZdoCooldown, (long)(cd * 10000000.0));
-            string epoch; if (Player.m_customData.TryGetValue(EpochKey, out epoch)) View.GetZDO().Set(EpochKey, epoch);
+            if (Player.m_customData.TryGetValue(EpochKey, out string epoch)) View.GetZDO().Set(EpochKey, epoch);
         }
 
         internal void Revive(bool fromTotem = false)
